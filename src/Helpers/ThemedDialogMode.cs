@@ -1,0 +1,12 @@
+namespace WelneLia.Helpers
+{
+    /// <summary>
+    /// Selects the buttons a themed dialog shows.
+    /// </summary>
+    public enum ThemedDialogMode
+    {
+        YesNo,
+        Ok,
+        Information
+    }
+}
