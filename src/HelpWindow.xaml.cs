@@ -28,6 +28,7 @@ namespace WelneLia
             WindowPlacementHelper.AttachSaveOnClose(this, "HelpWindow");
             Loaded += OnLoaded;
             Closed += OnClosed;
+            HelpBrowser.NavigationCompleted += OnNavigationCompleted;
             // Static event: OnClosed must unsubscribe, or the notifier keeps this window reachable
             // and keeps re-rendering it after close.
             ThemeChangeNotifier.Changed += OnThemeChanged;
@@ -142,7 +143,8 @@ namespace WelneLia
                 if (HelpBrowser.CoreWebView2 != null)
                 {
                     // The manual is shown as static HTML, so it must render with scripts, script
-                    // dialogs, dev tools and web messaging all off.
+                    // dialogs, dev tools and web messaging all off. Its scroll script therefore
+                    // never runs; OnNavigationCompleted scrolls with ExecuteScriptAsync instead.
                     HelpBrowser.CoreWebView2.Settings.IsScriptEnabled = false;
                     HelpBrowser.CoreWebView2.Settings.AreDefaultScriptDialogsEnabled = false;
                     HelpBrowser.CoreWebView2.Settings.AreDevToolsEnabled = false;
@@ -220,6 +222,21 @@ namespace WelneLia
             // Keeps EnsureWebViewAsync and later calls from treating the disposed control as
             // ready.
             _webViewReady = false;
+        }
+
+        /// <summary>
+        /// ExecuteScriptAsync runs even with page scripts off, so it scrolls to the current topic.
+        /// </summary>
+        private async void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
+        {
+            if (!e.IsSuccess || !_webViewReady)
+            {
+                return;
+            }
+
+            string topic = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(_currentTopicId);
+            await HelpBrowser.ExecuteScriptAsync(
+                "var e=document.getElementById(" + topic + ");if(e)e.scrollIntoView(true);").ConfigureAwait(true);
         }
 
         private void OnThemeChanged(object sender, EventArgs e)

@@ -31,7 +31,12 @@ namespace WelneLia.Helpers
             // exists. With 5 columns including a filler, it is 3.
             var lastDisplayIndex = Math.Max(0, grid.Columns.Count - (grid.Columns.Any(IsFillerColumn) ? 2 : 1));
 
-            foreach (var column in grid.Columns)
+            // Display indexes are set in saved order, so each move leaves the columns placed
+            // before it where they are.
+            var inSavedOrder = grid.Columns
+                .OrderBy(column => byKey.TryGetValue(ResolveColumnKey(column), out var s) ? s.DisplayIndex : int.MaxValue)
+                .ToList();
+            foreach (var column in inSavedOrder)
             {
                 if (IsFillerColumn(column) || !byKey.TryGetValue(ResolveColumnKey(column), out var saved))
                     continue;

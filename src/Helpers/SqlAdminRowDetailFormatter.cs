@@ -35,8 +35,9 @@ namespace WelneLia.Helpers
         }
 
         /// <summary>
-        /// Checks run in order: null or DBNull, byte array, blank text, JSON, then plain text; a
-        /// byte array must be caught before Convert.ToString turns it into a type name.
+        /// Checks run in order: null or DBNull, byte array, parsed JSON array or object, blank text,
+        /// JSON text, then plain text; a byte array or parsed value must be caught before
+        /// Convert.ToString turns it into a type name.
         /// </summary>
         private static SqlAdminRowDetailFieldItem CreateField(string name, object value)
         {
@@ -52,6 +53,9 @@ namespace WelneLia.Helpers
 
             if (value is byte[] bytes)
                 return CreateByteArrayField(name, bytes);
+
+            if (value is object[] || value is IDictionary)
+                return CreateChildItem(name, value);
 
             // Invariant culture keeps numbers and dates stable regardless of the user's locale,
             // e.g. 1.5 never becomes "1,5".
@@ -190,8 +194,8 @@ namespace WelneLia.Helpers
                     return false;
 
                 var children = new List<SqlAdminRowDetailFieldItem>();
-                // Object members go through CreateField, so a nested string that itself holds JSON
-                // is expanded again.
+                // Object members go through CreateField, so nested arrays and objects, and a
+                // string that itself holds JSON, are expanded again.
                 foreach (DictionaryEntry entry in dictionary)
                 {
                     // A key that converts to null is shown as "?".
@@ -218,8 +222,10 @@ namespace WelneLia.Helpers
         /// otherwise a scalar.
         /// </summary>
         private static SqlAdminRowDetailFieldItem CreateChildItem(int index, object value)
+            => CreateChildItem(Loc.Format("SqlAdmin.Detail.ArrayItem", index), value);
+
+        private static SqlAdminRowDetailFieldItem CreateChildItem(string name, object value)
         {
-            var name = Loc.Format("SqlAdmin.Detail.ArrayItem", index);
             if (value == null)
             {
                 return new SqlAdminRowDetailFieldItem(

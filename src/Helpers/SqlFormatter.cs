@@ -148,18 +148,15 @@ namespace WelneLia.Helpers
                     if (depth == 0 && TryMatchLineBreakPhrase(tokens, i, out var phraseLength, out var phraseUpper))
                     {
                         StartClauseLine(output, ref lineStart, depth);
-                        for (var p = 0; p < phraseLength; p++)
-                        {
-                            if (p > 0)
-                                output.Append(' ');
-                            output.Append(tokens[i + p].Text.ToUpperInvariant());
-                        }
+                        output.Append(phraseUpper);
 
-                        // The phrase consumed several tokens; the loop's own increment moves past
-                        // the last one. Whitespace between phrase words is skipped here, because
-                        // each printed word reads tokens[i + p] only when there are no gaps, and
-                        // the tokenizer always emits a whitespace token between words.
-                        i += phraseLength - 1;
+                        // The phrase consumed its words and the whitespace tokens between them;
+                        // the loop's own increment moves past the last word.
+                        for (var words = 1; words < phraseLength;)
+                        {
+                            if (tokens[++i].Kind == TokenKind.Word)
+                                words++;
+                        }
                         UpdateClauseState(phraseUpper, ref selectListMode, ref setListMode, ref valuesListMode);
                         lineStart = false;
                         continue;
@@ -185,6 +182,10 @@ namespace WelneLia.Helpers
                 AppendSpaceIfNeeded(output, ref lineStart);
                 output.Append(token.Text);
                 lineStart = false;
+
+                // A line comment ends its line, so the next token cannot become part of it.
+                if (token.Kind == TokenKind.Comment)
+                    StartClauseLine(output, ref lineStart, depth);
             }
 
             // TrimEnd drops trailing whitespace.
@@ -278,8 +279,8 @@ namespace WelneLia.Helpers
 
         private static void StartClauseLine(StringBuilder output, ref bool lineStart, int depth)
         {
-            // No leading newline is written before the first clause.
-            if (output.Length == 0)
+            // No leading newline is written before the first clause or on an already new line.
+            if (output.Length == 0 || output[output.Length - 1] == '\n')
             {
                 lineStart = true;
                 return;
@@ -326,13 +327,12 @@ namespace WelneLia.Helpers
                     continue;
                 }
 
-                // A line comment runs up to, but not including, the '\n', so the newline becomes a
-                // whitespace token. The formatter then drops that whitespace, so any token after
-                // the comment is joined onto the comment line.
+                // A line comment runs up to, but not including, the line break, so the break becomes
+                // a whitespace token; the formatter starts a new line after the comment itself.
                 if (ch == '-' && index + 1 < sql.Length && sql[index + 1] == '-')
                 {
                     var start = index;
-                    while (index < sql.Length && sql[index] != '\n')
+                    while (index < sql.Length && sql[index] != '\n' && sql[index] != '\r')
                         index++;
                     tokens.Add(new Token(TokenKind.Comment, sql.Substring(start, index - start)));
                     continue;

@@ -807,7 +807,10 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
                 // are unwrapped, because DataTable columns do not accept Nullable<T>.
                 var type = reader.GetFieldType(i) ?? typeof(string);
                 var underlyingType = Nullable.GetUnderlyingType(type) ?? type;
-                table.Columns.Add(reader.GetName(i), underlyingType);
+                // A repeated name, such as Id from both sides of a JOIN, gets a suffix: Id_2.
+                var name = reader.GetName(i);
+                for (var n = 2; table.Columns.Contains(name); n++) name = reader.GetName(i) + "_" + n;
+                table.Columns.Add(name, underlyingType);
             }
 
             // BeginLoadData suspends notifications and constraint checks while rows are added. The
@@ -957,7 +960,7 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
 
             var match = Regex.Match(
                 createIndexSql,
-                @"CREATE\s+(?:UNIQUE\s+)?INDEX\s+(?:IF\s+NOT\s+EXISTS\s+)?""([^""]+)""",
+                @"CREATE\s+(?:UNIQUE\s+)?INDEX\s+(?:IF\s+NOT\s+EXISTS\s+)?(?:""(?<name>[^""]+)""|\[(?<name>[^\]]+)\]|`(?<name>[^`]+)`|(?<name>\w+))",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
             if (!match.Success)
@@ -965,9 +968,8 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
                 return false;
             }
 
-            indexName = match.Groups[1].Value;
-            // The index name is extracted only when it is written in double quotes. Unquoted names
-            // yield false, and no DROP is added.
+            // The name may be bare, "double-quoted", [bracketed] or `back-quoted`.
+            indexName = match.Groups["name"].Value;
             return SqlSchemaAdminPolicy.IsValidIdentifier(indexName);
         }
 

@@ -210,7 +210,10 @@ internal static class NetworkScanService
         }
     }
 
-    private static string? BuildSubnetLabel(IPAddress address, IPAddress? mask)
+    /// <summary>
+    /// Labels the address's own /24, the range ScanAsync probes, whatever the mask.
+    /// </summary>
+    internal static string? BuildSubnetLabel(IPAddress address, IPAddress? mask)
     {
         if (address == null || mask == null)
             return null;
@@ -220,11 +223,7 @@ internal static class NetworkScanService
         if (ip.Length != 4 || maskBytes.Length != 4)
             return null;
 
-        var network = new byte[4];
-        for (int i = 0; i < 4; i++)
-            network[i] = (byte)(ip[i] & maskBytes[i]);
-
-        return $"{network[0]}.{network[1]}.{network[2]}.0/24";
+        return $"{ip[0]}.{ip[1]}.{ip[2]}.0/24";
     }
 
     private static IEnumerable<string> ExpandSubnetHosts(IPAddress address, IPAddress? mask)

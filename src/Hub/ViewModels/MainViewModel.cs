@@ -268,10 +268,13 @@ namespace WelneLia.Hub.ViewModels
             StatusBarText = Loc.Get("Hub.Status.Scanning");
 
             // Progress<T> captures the UI context here, so the callbacks may set bound properties
-            // directly.
+            // directly. Progress posted after a cancel is dropped, so it cannot overwrite the
+            // cancelled message.
+            CancellationToken scanToken = _scanCancellation.Token;
             var progress = new Progress<NetworkScanProgress>(p =>
             {
-                ScanStatusText = Loc.Format("Hub.Scan.Progress", p.CurrentHost, p.Completed, p.Total);
+                if (!scanToken.IsCancellationRequested)
+                    ScanStatusText = Loc.Format("Hub.Scan.Progress", p.CurrentHost, p.Completed, p.Total);
             });
 
             try
@@ -448,16 +451,17 @@ namespace WelneLia.Hub.ViewModels
 
         private async void RefreshSelected()
         {
-            if (SelectedPc == null)
+            // The PC is taken once, so a selection changed or removed during the await does not
+            // affect the messages.
+            MonitoredPcViewModel pc = SelectedPc;
+            if (pc == null)
             {
                 return;
             }
 
-            StatusBarText = Loc.Format("Hub.Status.RefreshingOne", SelectedPc.DisplayName);
-            await RefreshPcAsync(SelectedPc).ConfigureAwait(true);
-            // Uses SelectedPc again after the await, so if the user changed the selection
-            // meanwhile, this message names the new PC.
-            StatusBarText = Loc.Format("Hub.Status.RefreshedOne", SelectedPc.DisplayName);
+            StatusBarText = Loc.Format("Hub.Status.RefreshingOne", pc.DisplayName);
+            await RefreshPcAsync(pc).ConfigureAwait(true);
+            StatusBarText = Loc.Format("Hub.Status.RefreshedOne", pc.DisplayName);
         }
 
         private async void RefreshAll()
