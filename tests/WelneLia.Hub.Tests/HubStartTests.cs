@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using WelneLia.Helpers;
+using WelneLia.Hub.Helpers;
 using WelneLia.Hub.Services;
 using WelneLia.Localization;
 using Xunit;
@@ -9,7 +10,8 @@ using Xunit;
 namespace WelneLia.Hub.Tests
 {
     /// <summary>
-    /// What App reads at start: the screenshot arguments; and the subnet label the scan area shows.
+    /// What App reads at start: the screenshot arguments; the subnet label the scan area shows; and
+    /// the bundled manuals that F1 opens at a topic.
     /// </summary>
     public class HubStartTests
     {
@@ -60,6 +62,20 @@ namespace WelneLia.Hub.Tests
         {
             Assert.Equal(expected, NetworkScanService.BuildSubnetLabel(
                 IPAddress.Parse(address), mask == null ? null : IPAddress.Parse(mask)));
+        }
+
+        [Theory]
+        [InlineData("en")]
+        [InlineData("de")]
+        public void BundledManual_HasASectionForEveryHubTopic(string languageCode)
+        {
+            string html = File.ReadAllText(HubHelpPaths.GetManualPath(languageCode));
+
+            foreach (string topic in new[] { "overview", HubHelpTopics.Overview, HubHelpTopics.NetworkScan,
+                HubHelpTopics.MonitoredPcs, HubHelpTopics.Settings, HubHelpTopics.LanguagePacks, HubHelpTopics.SqlAdmin })
+            {
+                Assert.Contains("<section id=\"" + topic + "\"", html);
+            }
         }
     }
 }
