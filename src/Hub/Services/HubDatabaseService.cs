@@ -809,7 +809,11 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
                 var underlyingType = Nullable.GetUnderlyingType(type) ?? type;
                 // A repeated name, such as Id from both sides of a JOIN, gets a suffix: Id_2.
                 var name = reader.GetName(i);
-                for (var n = 2; table.Columns.Contains(name); n++) name = reader.GetName(i) + "_" + n;
+                for (var n = 2; table.Columns.Contains(name); n++)
+                {
+                    name = reader.GetName(i) + "_" + n;
+                }
+
                 table.Columns.Add(name, underlyingType);
             }
 
