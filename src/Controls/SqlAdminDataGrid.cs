@@ -49,7 +49,7 @@ namespace WelneLia.Controls
                 var column = new DataGridTextColumn
                 {
                     Header = name.Replace("_", "__"),
-                    Binding = new Binding("Row.ItemArray[" + i + "]"),
+                    Binding = new Binding("[" + i + "]"),
                     SortMemberPath = name
                 };
                 SqlAdminGridLayout.SetColumnKey(column, name);

@@ -56,13 +56,19 @@ namespace WelneLia.Helpers
         }
 
         /// <summary>
-        /// True for SELECT, VALUES, EXPLAIN and WITH … SELECT, which return rows and take an appended
-        /// LIMIT; false for PRAGMA, changes (also WITH … INSERT/UPDATE/DELETE) and anything else.
+        /// True for SELECT, VALUES, EXPLAIN and WITH … SELECT or VALUES, which return rows; false for
+        /// PRAGMA, changes (also WITH … INSERT/UPDATE/DELETE) and anything else.
         /// </summary>
-        public static bool IsReadQuery(string sql)
+        public static bool IsReadQuery(string sql) => IsReadQuery(sql, out _);
+
+        /// <summary>
+        /// As IsReadQuery; isValues tells that the main statement is VALUES, which takes no LIMIT.
+        /// </summary>
+        internal static bool IsReadQuery(string sql, out bool isValues)
         {
             var tokens = Tokenize(sql);
-            if (IsWord(tokens, 0, "SELECT") || IsWord(tokens, 0, "VALUES") || IsWord(tokens, 0, "EXPLAIN"))
+            isValues = IsWord(tokens, 0, "VALUES");
+            if (IsWord(tokens, 0, "SELECT") || isValues || IsWord(tokens, 0, "EXPLAIN"))
             {
                 return true;
             }
@@ -78,7 +84,11 @@ namespace WelneLia.Helpers
             {
                 if (!tokens[i].Quoted && tokens[i].Text == "(") depth++;
                 else if (!tokens[i].Quoted && tokens[i].Text == ")") depth--;
-                else if (depth == 0 && (IsWord(tokens, i, "SELECT") || IsWord(tokens, i, "VALUES"))) return true;
+                else if (depth == 0 && (IsWord(tokens, i, "SELECT") || IsWord(tokens, i, "VALUES")))
+                {
+                    isValues = IsWord(tokens, i, "VALUES");
+                    return true;
+                }
                 else if (depth == 0 && (IsWord(tokens, i, "INSERT") || IsWord(tokens, i, "UPDATE")
                     || IsWord(tokens, i, "DELETE") || IsWord(tokens, i, "REPLACE") || IsWord(tokens, i, ";"))) return false;
             }

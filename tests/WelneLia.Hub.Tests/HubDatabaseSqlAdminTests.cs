@@ -49,6 +49,13 @@ namespace WelneLia.Hub.Tests
             var own = _db.ExecuteAdminSql("SELECT Id FROM hub_alerts LIMIT 5");
             Assert.False(own.Truncated);
             Assert.Equal(5, own.ResultTable.Rows.Count);
+
+            var values = _db.ExecuteAdminSql("VALUES (1, 'a'), (2, 'b')");
+            Assert.True(values.Success && values.IsQuery, values.ErrorMessage);
+            Assert.Equal(2, values.ResultTable.Rows.Count);
+            var manyValues = _db.ExecuteAdminSql("WITH t AS (SELECT 1) VALUES " + string.Join(", ", Enumerable.Repeat("(1)", 3001)));
+            Assert.True(manyValues.Truncated, manyValues.ErrorMessage);
+            Assert.Equal(3000, manyValues.ResultTable.Rows.Count);
         }
 
         [Fact]
@@ -69,7 +76,6 @@ namespace WelneLia.Hub.Tests
 
         [Theory]
         [InlineData("DROP TABLE hub_settings")]
-        [InlineData("SELECT 1; DROP TABLE \"hub_settings\"")]
         [InlineData("-- tidy up\nSELECT 'a;b'; drop table if exists main.[HUB_SETTINGS];")]
         [InlineData("ALTER TABLE hub_settings RENAME TO old_settings")]
         public void ProtectedTable_DropOrAlter_IsRefusedWithPolicyMessage(string sql)

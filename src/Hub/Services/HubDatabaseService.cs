@@ -565,9 +565,8 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
                     {
                         using (var reader = cmd.ExecuteReader(CommandBehavior.SequentialAccess))
                         {
-                            // The reader enforces the cap only when the row limit was injected. A
-                            // query that carries its own LIMIT is read in full, so it is never
-                            // marked truncated.
+                            // The reader enforces the cap unless the query carries its own LIMIT:
+                            // such a query is read in full, so it is never marked truncated.
                             var maxRows = injectedRowLimit ? MaxAdminQueryRows : int.MaxValue;
                             result.ResultTable = ReadQueryResults(reader, maxRows, out var truncated);
                             result.Truncated = truncated;
@@ -780,12 +779,18 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
             injectedRowLimit = false;
             // Only read queries get a limit. Any statement already containing the word LIMIT
             // anywhere, even in a subquery or a string literal, is passed through unchanged.
-            if (!SqlAdminPolicy.IsReadQuery(sql) || AdminSqlHasLimit(sql))
+            if (!SqlAdminPolicy.IsReadQuery(sql, out var isValues) || AdminSqlHasLimit(sql))
             {
                 return sql;
             }
 
             injectedRowLimit = true;
+            // SQLite refuses LIMIT after VALUES, so there the reader's cap alone holds the rows.
+            if (isValues)
+            {
+                return sql;
+            }
+
             // Ask for one row beyond the cap, so that getting MaxAdminQueryRows + 1 rows proves
             // there were more and ReadQueryResults can flag truncation. With the cap at 3000, the
             // appended clause is "LIMIT 3001".
