@@ -33,9 +33,6 @@ namespace WelneLia.Localization
         /// </summary>
         public static string GetString(string key)
         {
-            if (string.IsNullOrEmpty(key))
-                return key ?? string.Empty;
-
             if (GetTable(CurrentLanguage).TryGetValue(key, out var text))
                 return text;
 
@@ -76,9 +73,6 @@ namespace WelneLia.Localization
         /// </summary>
         public static void ApplyToWindow(Window window)
         {
-            if (window == null)
-                return;
-
             window.Language = XmlLanguage.GetLanguage(GetLanguageFolder());
         }
 
@@ -161,13 +155,10 @@ namespace WelneLia.Localization
 
             try
             {
-                var entries = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }
+                var entries = new JavaScriptSerializer()
                     .Deserialize<Dictionary<string, string>>(File.ReadAllText(path));
-                foreach (var entry in entries ?? new Dictionary<string, string>())
-                {
-                    if (entry.Value != null)
-                        table[entry.Key] = entry.Value;
-                }
+                foreach (var entry in entries)
+                    table[entry.Key] = entry.Value;
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException
                 || ex is ArgumentException || ex is InvalidOperationException)

@@ -25,7 +25,7 @@ namespace WelneLia.Services
         public ScheduledTaskService(ISqlAdminDatabase database)
         {
             _database = database ?? throw new ArgumentNullException(nameof(database));
-            _tasks = _database.LoadScheduledTasks() ?? new List<ScheduledTaskDefinition>();
+            _tasks = _database.LoadScheduledTasks();
         }
 
         /// <summary>
@@ -44,16 +44,10 @@ namespace WelneLia.Services
         }
 
         /// <summary>
-        /// Runs the OnAppStart tasks on the calling thread, then starts the one-minute check. Later
-        /// calls do nothing.
+        /// Runs the OnAppStart tasks on the calling thread, then starts the one-minute check.
         /// </summary>
         public void Start()
         {
-            if (_timer != null)
-            {
-                return;
-            }
-
             RunTasks(t => t.Frequency == ScheduleFrequency.OnAppStart, DateTime.UtcNow);
             _timer = new Timer(_ => OnTimer(), null, CheckInterval, CheckInterval);
         }
@@ -70,11 +64,6 @@ namespace WelneLia.Services
         /// <summary>Stores a copy of the task, with a new Id when it has none, and returns it.</summary>
         public ScheduledTaskDefinition AddTask(ScheduledTaskDefinition task)
         {
-            if (task == null)
-            {
-                throw new ArgumentNullException(nameof(task));
-            }
-
             var stored = task.Clone();
             if (string.IsNullOrWhiteSpace(stored.Id))
             {
@@ -116,7 +105,7 @@ namespace WelneLia.Services
 
         /// <summary>
         /// A Daily task is due once today's local TimeOfDay has passed and it has not run since;
-        /// an IntervalHours task when it never ran or IntervalHours (at least 1) have passed.
+        /// an IntervalHours task when it never ran or IntervalHours have passed.
         /// OnAppStart tasks are never due here.
         /// </summary>
         internal static bool IsDue(ScheduledTaskDefinition task, DateTime nowUtc)
@@ -128,7 +117,7 @@ namespace WelneLia.Services
                     return nowUtc >= todayRunUtc && (task.LastRunUtc == null || task.LastRunUtc.Value < todayRunUtc);
                 case ScheduleFrequency.IntervalHours:
                     return task.LastRunUtc == null
-                           || nowUtc - task.LastRunUtc.Value >= TimeSpan.FromHours(Math.Max(1, task.IntervalHours));
+                           || nowUtc - task.LastRunUtc.Value >= TimeSpan.FromHours(task.IntervalHours);
                 default:
                     return false;
             }

@@ -38,13 +38,6 @@ namespace WelneLia.ViewModels
         }
     }
 
-    public enum LanguagePackState
-    {
-        Bundled,
-        Installed,
-        NotInstalled
-    }
-
     /// <summary>
     /// One language: its own name and whether its strings are bundled, installed or missing.
     /// </summary>
@@ -52,29 +45,16 @@ namespace WelneLia.ViewModels
     {
         public LanguagePackItem(AppLanguage language)
         {
-            Language = language;
-            Code = LocalizationService.GetLanguageFolder(language);
-            DisplayName = LanguagePackConfig.GetDisplayName(Code);
-            State = LanguagePackService.IsBundled(language)
-                ? LanguagePackState.Bundled
+            DisplayName = LanguagePackConfig.GetDisplayName(LocalizationService.GetLanguageFolder(language));
+            StateText = LanguagePackService.IsBundled(language)
+                ? Loc.Get("Hub.LanguagePacks.State.Bundled")
                 : LanguagePackService.IsPackInstalled(language)
-                    ? LanguagePackState.Installed
-                    : LanguagePackState.NotInstalled;
+                    ? Loc.Get("Hub.LanguagePacks.State.Installed")
+                    : Loc.Get("Hub.LanguagePacks.State.NotInstalled");
         }
-
-        public AppLanguage Language { get; }
-
-        public string Code { get; }
 
         public string DisplayName { get; }
 
-        public LanguagePackState State { get; }
-
-        public string StateText =>
-            State == LanguagePackState.Bundled
-                ? Loc.Get("Hub.LanguagePacks.State.Bundled")
-                : State == LanguagePackState.Installed
-                    ? Loc.Get("Hub.LanguagePacks.State.Installed")
-                    : Loc.Get("Hub.LanguagePacks.State.NotInstalled");
+        public string StateText { get; }
     }
 }

@@ -47,11 +47,11 @@ namespace WelneLia.ViewModels
         }
 
         /// <summary>
-        /// Updates the step and the percentage, clamped to 0–100; does not show a closed overlay.
+        /// Updates the step and the percentage; does not show a closed overlay.
         /// </summary>
         public void Report(int percent, string stepKey)
         {
-            Percent = percent < 0 ? 0 : percent > 100 ? 100 : percent;
+            Percent = percent;
             StepText = Loc.Get(stepKey);
         }
 

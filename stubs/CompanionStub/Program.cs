@@ -53,20 +53,11 @@ namespace CompanionStub
                 return 2;
             }
 
-            string prefixHost = bind.Contains(":") && bind != "+" ? "[" + bind + "]" : bind;
             var listener = new HttpListener();
-            listener.Prefixes.Add("http://" + prefixHost + ":" + port + "/");
-            try
-            {
-                listener.Start();
-            }
-            catch (Exception ex)
-            {
-                Console.Error.WriteLine("Cannot listen on " + bind + ":" + port + ": " + ex.Message);
-                return 1;
-            }
+            listener.Prefixes.Add("http://" + bind + ":" + port + "/");
+            listener.Start();
 
-            Console.WriteLine("WelneLia companion stand-in listening on http://" + prefixHost + ":" + port + "/api/");
+            Console.WriteLine("WelneLia companion stand-in listening on http://" + bind + ":" + port + "/api/");
             Console.WriteLine(Serializer.Serialize(new Dictionary<string, object>
             {
                 ["displayName"] = hostName,

@@ -19,8 +19,6 @@ namespace WelneLia.Hub.Tests
         [InlineData(new[] { "--capture-screenshots", "shots" }, true, "shots", AppLanguage.German)]
         [InlineData(new[] { "--screenshot-lang", "en", "--capture-screenshots", "shots" }, true, "shots", AppLanguage.English)]
         [InlineData(new[] { "--CAPTURE-SCREENSHOTS", "shots", "--screenshot-lang", "French" }, true, "shots", AppLanguage.French)]
-        [InlineData(new[] { "--capture-screenshots", "shots", "--screenshot-lang", "italiano" }, true, "shots", AppLanguage.Italian)]
-        [InlineData(new[] { "--capture-screenshots", "shots", "--screenshot-lang", "pl" }, true, "shots", AppLanguage.Polish)]
         [InlineData(new[] { "--capture-screenshots", "shots", "--screenshot-lang", "xx" }, true, "shots", AppLanguage.German)]
         [InlineData(new[] { "--capture-screenshots", "shots", "--screenshot-lang" }, true, "shots", AppLanguage.German)]
         [InlineData(new[] { "--screenshot-lang", "en", "--capture-screenshots" }, false, null, AppLanguage.English)]

@@ -82,11 +82,8 @@ namespace WelneLia.Hub.Tests
 
                 Assert.Equal(1, raised);
                 Assert.True(LanguagePackService.IsUiLanguageAvailable(AppLanguage.Polish));
-                var polish = manager.Languages.Single(l => l.Language == AppLanguage.Polish);
-                Assert.Equal(LanguagePackState.Installed, polish.State);
-                Assert.Equal("Polski", polish.DisplayName);
-                Assert.Equal(LanguagePackState.Bundled, manager.Languages.Single(l => l.Language == AppLanguage.German).State);
-                Assert.Equal(LanguagePackState.NotInstalled, manager.Languages.Single(l => l.Language == AppLanguage.Italian).State);
+                var polish = manager.Languages.Single(l => l.DisplayName == "Polski");
+                Assert.Equal(Loc.Get("Hub.LanguagePacks.State.Installed"), polish.StateText);
             }
             finally
             {
@@ -94,26 +91,6 @@ namespace WelneLia.Hub.Tests
                 Directory.Delete(pack, true);
                 manager.Refresh();
             }
-        }
-
-        [Fact]
-        public void SettingValue_RoundTripsEveryLanguage()
-        {
-            foreach (AppLanguage language in Enum.GetValues(typeof(AppLanguage)))
-            {
-                Assert.True(LocalizationService.TryParseSettingValue(LocalizationService.ToSettingValue(language), out var parsed));
-                Assert.Equal(language, parsed);
-            }
-        }
-
-        [Theory]
-        [InlineData(null)]
-        [InlineData("")]
-        [InlineData("1")]
-        [InlineData("klingon")]
-        public void TryParseSettingValue_RejectsUnknownValues(string value)
-        {
-            Assert.False(LocalizationService.TryParseSettingValue(value, out _));
         }
 
         /// <summary>

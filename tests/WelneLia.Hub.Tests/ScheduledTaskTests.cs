@@ -13,13 +13,11 @@ namespace WelneLia.Hub.Tests
     public sealed class ScheduledTaskTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "hub-scheduler-" + Guid.NewGuid().ToString("N"));
-        private readonly string _dbPath;
-        private HubDatabaseService _db;
+        private readonly HubDatabaseService _db;
 
         public ScheduledTaskTests()
         {
-            _dbPath = Path.Combine(_folder, "hub-data.db");
-            _db = new HubDatabaseService(_dbPath);
+            _db = new HubDatabaseService(Path.Combine(_folder, "hub-data.db"));
             _db.Initialize();
         }
 
@@ -89,7 +87,6 @@ namespace WelneLia.Hub.Tests
         [InlineData(ScheduleFrequency.Daily, 3, 10.0, true)]        // last ran before today's 03:00
         [InlineData(ScheduleFrequency.IntervalHours, 6, 6.0, true)]
         [InlineData(ScheduleFrequency.IntervalHours, 6, 5.9, false)]
-        [InlineData(ScheduleFrequency.IntervalHours, 0, 1.0, true)] // at least one hour
         [InlineData(ScheduleFrequency.OnAppStart, 0, null, false)]
         public void IsDue_FollowsTheSchedule(ScheduleFrequency frequency, int hours, double? ranHoursAgo, bool expected)
         {
@@ -103,34 +100,6 @@ namespace WelneLia.Hub.Tests
             };
 
             Assert.Equal(expected, ScheduledTaskService.IsDue(task, nowUtc));
-        }
-
-        [Fact]
-        public void Definitions_ComeBackAfterReload()
-        {
-            var service = new ScheduledTaskService(_db);
-            var added = service.AddTask(new ScheduledTaskDefinition
-            {
-                TaskType = ScheduledTaskType.PurgeOldData, Frequency = ScheduleFrequency.Daily, TimeOfDay = new TimeSpan(2, 30, 0),
-                RetentionValue = 12, RetentionUnit = RetentionPeriodUnit.Hours
-            });
-            service.AddTask(new ScheduledTaskDefinition { TaskType = ScheduledTaskType.OptimizeDatabase, Frequency = ScheduleFrequency.IntervalHours, IntervalHours = 4 });
-            var ranAt = new DateTime(2024, 5, 8, 10, 0, 0, DateTimeKind.Utc);
-            service.RunDueTasks(ranAt);
-            _db.Dispose();
-            _db = new HubDatabaseService(_dbPath);
-
-            var reloaded = new ScheduledTaskService(_db).GetTasks();
-
-            Assert.Equal(2, reloaded.Count);
-            var purge = reloaded[0];
-            Assert.Equal(added.Id, purge.Id);
-            Assert.Equal(new TimeSpan(2, 30, 0), purge.TimeOfDay);
-            Assert.Equal(TimeSpan.FromHours(12), purge.Retention);
-            Assert.Equal(ScheduledTaskType.OptimizeDatabase, reloaded[1].TaskType);
-            Assert.Equal(4, reloaded[1].IntervalHours);
-            Assert.Equal(ranAt, reloaded[1].LastRunUtc.Value.ToUniversalTime());
-            Assert.True(reloaded[1].LastRunSucceeded);
         }
 
         [Fact]

@@ -43,11 +43,6 @@ namespace WelneLia.Companion.Api
         /// </summary>
         public async Task<HealthCheckResult> CheckHealthDetailedAsync(CompanionConnection connection, CancellationToken cancellationToken)
         {
-            if (connection == null)
-            {
-                throw new ArgumentNullException(nameof(connection));
-            }
-
             try
             {
                 using (var response = await SendAsync(connection.Host, connection.Port, connection.Token, "health", cancellationToken).ConfigureAwait(false))
@@ -136,11 +131,6 @@ namespace WelneLia.Companion.Api
         /// </summary>
         private async Task<T> GetAsync<T>(CompanionConnection connection, string path, CancellationToken cancellationToken)
         {
-            if (connection == null)
-            {
-                throw new ArgumentNullException(nameof(connection));
-            }
-
             using (var response = await SendAsync(connection.Host, connection.Port, connection.Token, path, cancellationToken).ConfigureAwait(false))
             {
                 response.EnsureSuccessStatusCode();
@@ -161,7 +151,7 @@ namespace WelneLia.Companion.Api
             {
                 if (!string.IsNullOrWhiteSpace(token))
                 {
-                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.Trim());
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 }
 
                 timeout.CancelAfter(RequestTimeout);

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Web.Script.Serialization;
 using WelneLia.Companion.Api.Models;
 using WelneLia.Helpers;
@@ -31,7 +30,7 @@ namespace WelneLia.Companion.Api
             PairingPayload payload;
             try
             {
-                payload = new JavaScriptSerializer().Deserialize<PairingPayload>(json.Trim());
+                payload = new JavaScriptSerializer().Deserialize<PairingPayload>(json);
             }
             catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException)
             {
@@ -50,20 +49,8 @@ namespace WelneLia.Companion.Api
                 return false;
             }
 
-            // JSON numbers arrive as int (decimal when fractional); a quoted number is accepted too.
-            int port;
-            if (payload.Port == null)
-            {
-                port = DefaultPort;
-            }
-            else if (payload.Port is int number)
-            {
-                port = number;
-            }
-            else if (!int.TryParse(payload.Port as string, NumberStyles.None, CultureInfo.InvariantCulture, out port))
-            {
-                port = 0;
-            }
+            // JSON numbers arrive as int; a fractional or quoted port is no port.
+            int port = payload.Port == null ? DefaultPort : payload.Port is int number ? number : 0;
 
             if (port < 1 || port > 65535)
             {
