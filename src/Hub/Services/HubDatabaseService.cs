@@ -559,7 +559,7 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
                     _activeAdminConnection = connection;
                 }
 
-                using (var cmd = new SQLiteCommand(PrepareAdminQuerySql(sql, out var readerEnforcesRowCap), connection))
+                using (var cmd = new SQLiteCommand(PrepareAdminQuerySql(sql, out var appliesReaderCap), connection))
                 {
                     if (returnsRows)
                     {
@@ -567,7 +567,7 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
                         {
                             // The reader enforces the cap unless the query carries its own LIMIT:
                             // such a query is read in full, so it is never marked truncated.
-                            var maxRows = readerEnforcesRowCap ? MaxAdminQueryRows : int.MaxValue;
+                            var maxRows = appliesReaderCap ? MaxAdminQueryRows : int.MaxValue;
                             result.ResultTable = ReadQueryResults(reader, maxRows, out var truncated);
                             result.Truncated = truncated;
                         }
@@ -774,9 +774,9 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
             return connection;
         }
 
-        private static string PrepareAdminQuerySql(string sql, out bool readerEnforcesRowCap)
+        private static string PrepareAdminQuerySql(string sql, out bool appliesReaderCap)
         {
-            readerEnforcesRowCap = false;
+            appliesReaderCap = false;
             // Only read queries get a limit. Any statement already containing the word LIMIT
             // anywhere, even in a subquery or a string literal, is passed through unchanged.
             if (!SqlAdminPolicy.IsReadQuery(sql, out var isValues) || AdminSqlHasLimit(sql))
@@ -784,7 +784,7 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
                 return sql;
             }
 
-            readerEnforcesRowCap = true;
+            appliesReaderCap = true;
             // SQLite refuses LIMIT after VALUES, so there the reader's cap alone holds the rows.
             if (isValues)
             {
