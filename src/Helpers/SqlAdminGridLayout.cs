@@ -23,9 +23,11 @@ namespace WelneLia.Helpers
             if (layout?.Columns == null || layout.Columns.Count == 0)
                 return;
 
+            // Columns that share a key take the first saved entry for it.
             var byKey = layout.Columns
                 .Where(column => !string.IsNullOrWhiteSpace(column.Key))
-                .ToDictionary(column => column.Key, column => column, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(column => column.Key, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
             // This is the highest index a data column may take, one below the end when a filler
             // exists. With 5 columns including a filler, it is 3.

@@ -90,7 +90,6 @@ namespace WelneLia.Helpers
                     // Clamped at zero so an unbalanced ")" cannot make the depth negative and
                     // remove indentation.
                     depth = Math.Max(0, depth - 1);
-                    AppendSpaceIfNeeded(output, ref lineStart);
                     output.Append(')');
                     continue;
                 }
@@ -184,7 +183,7 @@ namespace WelneLia.Helpers
                 lineStart = false;
 
                 // A line comment ends its line, so the next token cannot become part of it.
-                if (token.Kind == TokenKind.Comment)
+                if (token.Kind == TokenKind.Comment && token.Text.StartsWith("--", StringComparison.Ordinal))
                     StartClauseLine(output, ref lineStart, depth);
             }
 
@@ -334,6 +333,16 @@ namespace WelneLia.Helpers
                     var start = index;
                     while (index < sql.Length && sql[index] != '\n' && sql[index] != '\r')
                         index++;
+                    tokens.Add(new Token(TokenKind.Comment, sql.Substring(start, index - start)));
+                    continue;
+                }
+
+                // A block comment runs to its "*/", or to the end when it is not closed.
+                if (ch == '/' && index + 1 < sql.Length && sql[index + 1] == '*')
+                {
+                    var start = index;
+                    var end = sql.IndexOf("*/", index + 2, StringComparison.Ordinal);
+                    index = end < 0 ? sql.Length : end + 2;
                     tokens.Add(new Token(TokenKind.Comment, sql.Substring(start, index - start)));
                     continue;
                 }

@@ -89,6 +89,7 @@ namespace WelneLia.Helpers
 
             // The caller owns and must dispose the returned bitmap.
             var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+            bool printed;
 
             using (var graphics = Graphics.FromImage(bitmap))
             {
@@ -96,18 +97,21 @@ namespace WelneLia.Helpers
                 try
                 {
                     // PW_RENDERFULLCONTENT is needed so composited WPF content is drawn and not
-                    // left black. On failure the bitmap is disposed before throwing, so nothing
-                    // leaks.
-                    if (!PrintWindow(handle, hdc, PwRenderFullContent))
-                    {
-                        bitmap.Dispose();
-                        throw new InvalidOperationException("PrintWindow failed for " + window.GetType().Name);
-                    }
+                    // left black.
+                    printed = PrintWindow(handle, hdc, PwRenderFullContent);
                 }
                 finally
                 {
                     graphics.ReleaseHdc(hdc);
                 }
+            }
+
+            // On failure the bitmap is disposed, after its Graphics, before throwing, so nothing
+            // leaks.
+            if (!printed)
+            {
+                bitmap.Dispose();
+                throw new InvalidOperationException("PrintWindow failed for " + window.GetType().Name);
             }
 
             return bitmap;
@@ -280,8 +284,9 @@ namespace WelneLia.Helpers
         }
 
         /// <summary>
-        /// Round-trips through PNG into a stream so the GDI+ bitmap gets the WPF pixels. The Bitmap
-        /// is created from the stream before it is disposed.
+        /// Round-trips through PNG into a stream so the GDI+ bitmap gets the WPF pixels. A bitmap
+        /// read from a stream needs it for its whole life, so a copy is returned before the stream
+        /// is disposed.
         /// </summary>
         private static Bitmap BitmapFromSource(BitmapSource source)
         {
@@ -291,7 +296,10 @@ namespace WelneLia.Helpers
                 encoder.Frames.Add(BitmapFrame.Create(source));
                 encoder.Save(stream);
                 stream.Position = 0;
-                return new Bitmap(stream);
+                using (var decoded = new Bitmap(stream))
+                {
+                    return new Bitmap(decoded);
+                }
             }
         }
 

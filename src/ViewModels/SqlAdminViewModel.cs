@@ -356,7 +356,10 @@ namespace WelneLia.ViewModels
             }
 
             OnPropertyChanged(nameof(ShowResultSuccessIcon));
+            OnPropertyChanged(nameof(ConnectionStatusText));
+            OnPropertyChanged(nameof(ServerDisplayText));
             OnPropertyChanged(nameof(DatabaseDisplayText));
+            OnPropertyChanged(nameof(SelectedObjectLabel));
         }
 
         private void FormatSql()
@@ -725,12 +728,12 @@ namespace WelneLia.ViewModels
         }
 
         /// <summary>
-        /// Automatic indexes are refused here as well as in CanDropIndex, because the command may
-        /// pass a row other than the selected one.
+        /// Automatic and protected indexes are refused here as well as in CanDropIndex, because the
+        /// command may pass a row other than the selected one.
         /// </summary>
         private void DropIndex(SqlIndexInfo index)
         {
-            if (index == null || index.IsAuto)
+            if (index == null || index.IsAuto || SqlSystemSchemaGuard.IsProtectedIndex(index.Name, index.TableName))
                 return;
             if (!ThemedDialogHelper.ShowYesNo(
                 null,
@@ -747,7 +750,7 @@ namespace WelneLia.ViewModels
         private void DropView(SqlViewInfo view)
         {
             var name = view?.Name ?? SelectedTable;
-            if (string.IsNullOrEmpty(name))
+            if (string.IsNullOrEmpty(name) || SqlSystemSchemaGuard.IsProtectedView(name))
                 return;
             if (!ThemedDialogHelper.ShowYesNo(
                 null,

@@ -76,7 +76,7 @@ namespace WelneLia.Hub.Tests
         [Fact]
         public void FormatSql_KeepsTheMeaning_OfCommentOrderByAndLeftJoin()
         {
-            const string sql = "select c.DisplayName, count(s.Id) from hub_clients c left   join hub_sensors s on s.ClientId = c.Id\n"
+            const string sql = "select c.DisplayName, /* totals */ count(s.Id) from hub_clients c left   join hub_sensors s on s.ClientId = c.Id\n"
                 + "where c.Port = 8765 -- default port\nand c.Host <> '' group by c.DisplayName order\n by c.DisplayName;";
             _vm.SqlText = sql;
 

@@ -106,8 +106,11 @@ internal static class NetworkScanService
 
         foreach (string host in hostList)
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            // A cancel stops starting probes; those already started are awaited below, so none
+            // outlives the gate or the scan.
+            if (cancellationToken.IsCancellationRequested)
+                break;
+            await gate.WaitAsync().ConfigureAwait(false);
 
             // The slot taken above is released in finally, so a host that throws or times out
             // never holds it.
@@ -174,6 +177,7 @@ internal static class NetworkScanService
             throw;
         }
 
+        cancellationToken.ThrowIfCancellationRequested();
         return results.OrderBy(r => r.Host, StringComparer.OrdinalIgnoreCase).ToList();
     }
 

@@ -148,8 +148,8 @@ namespace WelneLia.Hub.ViewModels
                 List<SensorSnapshot> sensors;
                 // Sensors, alerts and host name are fetched independently; a failure in one yields
                 // an empty result instead of taking the whole PC offline. These bare catches also
-                // swallow cancellation raised inside them, so a cancel there is only seen at the
-                // next awaited call.
+                // swallow cancellation raised inside them, so it is checked again before the
+                // snapshot is applied.
                 try
                 {
                     var rawSensors = await _client.GetSensorsAsync(Connection, cancellationToken).ConfigureAwait(false);
@@ -189,6 +189,8 @@ namespace WelneLia.Hub.ViewModels
                 {
                     // HostName is optional.
                 }
+
+                cancellationToken.ThrowIfCancellationRequested();
 
                 var refreshSnapshot = new PcRefreshSnapshot
                 {
