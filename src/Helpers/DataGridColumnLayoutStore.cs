@@ -87,7 +87,13 @@ namespace WelneLia.Helpers
                 using (var stream = File.OpenRead(path))
                 {
                     var serializer = new DataContractJsonSerializer(typeof(LayoutFileDto));
-                    return serializer.ReadObject(stream) as LayoutFileDto ?? new LayoutFileDto();
+                    var read = serializer.ReadObject(stream) as LayoutFileDto ?? new LayoutFileDto();
+                    // The serializer skips the initializer, so the entries are copied into a
+                    // dictionary that ignores case.
+                    var file = new LayoutFileDto();
+                    foreach (var entry in read.Grids)
+                        file.Grids[entry.Key] = entry.Value;
+                    return file;
                 }
             }
             catch { return new LayoutFileDto(); }
@@ -120,7 +126,8 @@ namespace WelneLia.Helpers
         private sealed class LayoutFileDto
         {
             /// <summary>
-            /// Set to OrdinalIgnoreCase here, so layout keys match case-insensitively.
+            /// Set to OrdinalIgnoreCase here and again by LoadFile, so layout keys match
+            /// case-insensitively.
             /// </summary>
             [DataMember(Name = "grids")]
             public Dictionary<string, GridLayoutDto> Grids { get; set; } =

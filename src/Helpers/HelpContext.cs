@@ -136,9 +136,11 @@ namespace WelneLia.Helpers
             }
 
             // Non-visual elements, or visuals with no visual parent, fall back to the logical
-            // parent, then the template owner.
+            // parent, then the template owner; content elements such as a Hyperlink too.
             if (element is FrameworkElement fe)
                 return fe.Parent ?? fe.TemplatedParent;
+            if (element is FrameworkContentElement fce)
+                return fce.Parent ?? fce.TemplatedParent;
 
             return null;
         }

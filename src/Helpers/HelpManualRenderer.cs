@@ -312,9 +312,9 @@ details.help-example .help-example-body { margin-top: 10px; }
                 html = html.Replace("<nav id='overview'>", cardTag);
             }
 
-            // Only the first closing nav is rewritten, which assumes the overview nav is the first
-            // nav in the page.
-            var closeIndex = html.IndexOf(OverviewCloseTag, StringComparison.OrdinalIgnoreCase);
+            // Only the first closing nav after the card is rewritten, and none without a card.
+            var cardIndex = html.IndexOf(cardTag, StringComparison.Ordinal);
+            var closeIndex = cardIndex < 0 ? -1 : html.IndexOf(OverviewCloseTag, cardIndex, StringComparison.OrdinalIgnoreCase);
             if (closeIndex >= 0)
             {
                 html = html.Substring(0, closeIndex) + "</div>" + html.Substring(closeIndex + OverviewCloseTag.Length);

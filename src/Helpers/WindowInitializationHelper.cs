@@ -28,8 +28,9 @@ namespace WelneLia.Helpers
                 {
                     await initializer.InitializeAsync().ConfigureAwait(true);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    ApplicationLogger.LogError(ex, "Window initialization failed.", window.GetType().Name);
                     initializer.LoadingOverlay.Complete();
                 }
             };

@@ -42,13 +42,16 @@ namespace WelneLia.Hub.Helpers
                 mainWindow,
                 Path.Combine(ScreenshotMode.OutputDirectory, "screenshot-hub-main.png"));
 
-            // The settings capture reuses the main window at 920 pixels high instead of opening a
-            // separate window.
-            mainWindow.Height = 920;
+            // The settings window is opened over the main window, as its button does, and closed
+            // again after the capture.
+            var settingsWindow = new HubSettingsWindow(viewModel) { Owner = mainWindow };
+            settingsWindow.Show();
+            settingsWindow.Activate();
             await Task.Delay(250).ConfigureAwait(true);
             WindowScreenshotHelper.CaptureWindow(
-                mainWindow,
+                settingsWindow,
                 Path.Combine(ScreenshotMode.OutputDirectory, "screenshot-hub-settings.png"));
+            settingsWindow.Close();
 
             // The SQL admin window gets a new view model over the shared database and the main
             // view model's scheduler.

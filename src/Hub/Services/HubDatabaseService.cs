@@ -1003,7 +1003,8 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
             {
                 while (reader.Read())
                 {
-                    columns.Add(reader.GetString(2));
+                    // The name is NULL for a column that is an expression; it is shown as "?".
+                    columns.Add(reader.IsDBNull(2) ? "?" : reader.GetString(2));
                 }
             }
 
