@@ -17,10 +17,7 @@ internal static class ChartAreaFillHelper
 
     public static Brush CreateFromColor(Color lineColor)
     {
-        byte red = lineColor.R;
-        byte green = lineColor.G;
-        byte blue = lineColor.B;
-        var areaBrush = new SolidColorBrush(Color.FromArgb(FillAlpha, red, green, blue));
+        var areaBrush = new SolidColorBrush(Color.FromArgb(FillAlpha, lineColor.R, lineColor.G, lineColor.B));
         // Frozen, so the brush can be shared.
         areaBrush.Freeze();
         return areaBrush;

@@ -34,8 +34,7 @@ namespace WelneLia.Helpers
                 if (string.Equals(args[i], LanguageArgument, StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
                 {
                     // The pre-increment consumes the value so it is not examined again as a flag.
-                    var langValue = args[++i];
-                    Language = ParseLanguage(langValue);
+                    Language = ParseLanguage(args[++i]);
                     continue;
                 }
 

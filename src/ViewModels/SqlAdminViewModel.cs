@@ -398,7 +398,6 @@ namespace WelneLia.ViewModels
             LoadingOverlay.Begin("SqlAdmin.Execute.Title", "SqlAdmin.Execute.Step.Prepare");
             LoadingOverlay.Report(12, "SqlAdmin.Execute.Step.Prepare");
 
-            var sqlCopy = sql;
             var generation = ++_executeGeneration;
 
             // The query runs on a pool thread; every state change after it is marshalled back
@@ -407,7 +406,7 @@ namespace WelneLia.ViewModels
             Task.Run(() =>
             {
                 ReportExecuteProgress(30, "SqlAdmin.Execute.Step.Run");
-                return _database.ExecuteAdminSql(sqlCopy);
+                return _database.ExecuteAdminSql(sql);
             }).ContinueWith(t =>
             {
                 Application.Current?.Dispatcher.BeginInvoke(new Action(() =>

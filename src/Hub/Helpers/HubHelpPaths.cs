@@ -29,8 +29,7 @@ namespace WelneLia.Hub.Helpers
                 return hubHelp;
             }
 
-            var appHelpBase = AppDomain.CurrentDomain.BaseDirectory;
-            return Path.Combine(appHelpBase, "Help", languageCode, "manual.html");
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help", languageCode, "manual.html");
         }
 
         /// <summary>

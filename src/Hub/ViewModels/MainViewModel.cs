@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using WelneLia.Companion.Api;
@@ -27,7 +26,7 @@ namespace WelneLia.Hub.ViewModels
         /// One client shared by every MonitoredPcViewModel, built here with a null HttpClient
         /// argument.
         /// </summary>
-        private readonly CompanionClient _client = new CompanionClient((HttpClient)null);
+        private readonly CompanionClient _client = new CompanionClient(null);
         private System.Windows.Threading.DispatcherTimer _pollTimer;
         private CancellationTokenSource _scanCancellation;
         /// <summary>
