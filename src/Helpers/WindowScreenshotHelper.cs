@@ -216,7 +216,7 @@ namespace WelneLia.Helpers
         /// Renders at 96 DPI, so the source size is in DIPs. With a backdrop, the visual is centred
         /// on an opaque fill; otherwise the transparent pixels are kept.
         /// </summary>
-        public static void CaptureVisual(Visual visual, int sourceWidth, int sourceHeight, string path, Brush backdrop = null, int canvasWidth = 1920, int canvasHeight = 1080)
+        public static void CaptureVisual(Visual visual, int sourceWidth, int sourceHeight, string path, Brush backdrop = null, int canvasWidth = TargetWidth, int canvasHeight = TargetHeight)
         {
             if (visual == null)
             {

@@ -327,7 +327,7 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
             return tables;
         }
 
-        public DataTable ExecuteQuery(string sql, int maxRows = 3000)
+        public DataTable ExecuteQuery(string sql, int maxRows = MaxAdminQueryRows)
         {
             if (string.IsNullOrWhiteSpace(sql))
             {
