@@ -305,10 +305,10 @@ namespace WelneLia.Helpers
 
         private static Color MediaBrushToColor(Brush brush)
         {
-            var scb = brush as SolidColorBrush;
-            if (scb != null)
+            var solidBrush = brush as SolidColorBrush;
+            if (solidBrush != null)
             {
-                return Color.FromArgb(scb.Color.A, scb.Color.R, scb.Color.G, scb.Color.B);
+                return Color.FromArgb(solidBrush.Color.A, solidBrush.Color.R, solidBrush.Color.G, solidBrush.Color.B);
             }
 
             // Non-solid brushes cannot be reduced to one colour, so a fixed dark colour is used

@@ -123,31 +123,31 @@ internal sealed class HubSensorTileViewModel
 
     private string BuildDetailToolTip()
     {
-        var tt = new System.Text.StringBuilder();
-        tt.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Title", TileTitle));
+        var toolTip = new System.Text.StringBuilder();
+        toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Title", TileTitle));
 
         // The name line is skipped when it equals the title exactly, since the title line already
         // shows it.
         if (!string.IsNullOrWhiteSpace(SensorName)
             && !SensorName.Equals(TileTitle, StringComparison.Ordinal))
         {
-            tt.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Name", SensorName));
+            toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Name", SensorName));
         }
         if (!string.IsNullOrWhiteSpace(HardwareName))
         {
-            tt.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Hardware", HardwareName));
+            toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Hardware", HardwareName));
         }
         if (!string.IsNullOrWhiteSpace(SensorType))
         {
-            tt.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Type", SensorType));
+            toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Type", SensorType));
         }
 
-        tt.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Value", DisplayValue));
+        toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Value", DisplayValue));
 
         // Needs a reading and a minimum; the maximum is shown even when it is the dash.
         if (HasReading && DisplayMinFull != "–")
         {
-            tt.AppendLine(WelneLia.Helpers.Loc.Format(
+            toolTip.AppendLine(WelneLia.Helpers.Loc.Format(
                 "Hub.Sensor.ToolTip.MinMax",
                 DisplayMinFull,
                 DisplayMaxFull));
@@ -155,23 +155,23 @@ internal sealed class HubSensorTileViewModel
 
         if (!string.IsNullOrWhiteSpace(SeverityText))
         {
-            tt.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Status", SeverityText));
+            toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Status", SeverityText));
         }
 
         if (IsInactive)
-            tt.AppendLine(WelneLia.Helpers.Loc.Get("Main.Sensors.Inactive"));
+            toolTip.AppendLine(WelneLia.Helpers.Loc.Get("Main.Sensors.Inactive"));
         if (!IsMonitoringEnabled)
-            tt.AppendLine(WelneLia.Helpers.Loc.Get("Main.Sensors.MonitoringPaused"));
+            toolTip.AppendLine(WelneLia.Helpers.Loc.Get("Main.Sensors.MonitoringPaused"));
         if (IsFavorite)
-            tt.AppendLine(WelneLia.Helpers.Loc.Get("Favorites.GroupName"));
+            toolTip.AppendLine(WelneLia.Helpers.Loc.Get("Favorites.GroupName"));
 
         if (!string.IsNullOrWhiteSpace(Snapshot.Id))
         {
-            tt.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Id", Snapshot.Id));
+            toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Id", Snapshot.Id));
         }
 
         // TrimEnd drops the newline left by the last AppendLine.
-        return tt.ToString().TrimEnd();
+        return toolTip.ToString().TrimEnd();
     }
 
     /// <summary>

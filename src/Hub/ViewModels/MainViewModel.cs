@@ -643,14 +643,14 @@ namespace WelneLia.Hub.ViewModels
         /// </summary>
         private void PrepareScreenshotDemo()
         {
-            var connection = new CompanionConnection
+            var gamingConnection = new CompanionConnection
             {
                 DisplayName = "Gaming-PC",
                 Host = "192.168.1.42",
                 Port = 8765,
                 Token = "demo-token",
             };
-            var connection2 = new CompanionConnection
+            var officeConnection = new CompanionConnection
             {
                 DisplayName = "Office-PC",
                 Host = "192.168.1.18",
@@ -658,8 +658,8 @@ namespace WelneLia.Hub.ViewModels
                 Token = "demo-token",
             };
 
-            var vm = new MonitoredPcViewModel(connection, _client);
-            vm.ApplyDemoSnapshot(new PcRefreshSnapshot
+            var gamingPc = new MonitoredPcViewModel(gamingConnection, _client);
+            gamingPc.ApplyDemoSnapshot(new PcRefreshSnapshot
             {
                 HostName = "DESKTOP-GAMING",
                 Quicklook = new QuicklookSnapshot
@@ -736,8 +736,8 @@ namespace WelneLia.Hub.ViewModels
                 },
             });
 
-            var vm2 = new MonitoredPcViewModel(connection2, _client);
-            vm2.ApplyDemoSnapshot(new PcRefreshSnapshot
+            var officePc = new MonitoredPcViewModel(officeConnection, _client);
+            officePc.ApplyDemoSnapshot(new PcRefreshSnapshot
             {
                 HostName = "DESKTOP-OFFICE",
                 Quicklook = new QuicklookSnapshot
@@ -751,9 +751,9 @@ namespace WelneLia.Hub.ViewModels
                 },
             });
 
-            Computers.Add(vm);
-            Computers.Add(vm2);
-            SelectedPc = vm;
+            Computers.Add(gamingPc);
+            Computers.Add(officePc);
+            SelectedPc = gamingPc;
             // Commands are re-evaluated by hand because the can-execute states depend on the
             // collection and selection that were just filled.
             RefreshAllCommand.RaiseCanExecuteChanged();
