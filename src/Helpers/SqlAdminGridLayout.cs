@@ -204,7 +204,7 @@ namespace WelneLia.Helpers
         private static DataTemplate CreateFillerCellTemplate()
         {
             var template = new DataTemplate();
-            template.VisualTree = new FrameworkElementFactory(typeof(System.Windows.Controls.Border));
+            template.VisualTree = new FrameworkElementFactory(typeof(Border));
             return template;
         }
     }

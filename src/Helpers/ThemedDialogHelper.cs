@@ -45,13 +45,13 @@ namespace WelneLia.Helpers
             if (owner != null && owner.IsVisible)
                 return owner;
 
-            var active = System.Windows.Application.Current?.Windows
+            var active = Application.Current?.Windows
                 .OfType<Window>()
                 .FirstOrDefault(w => w.IsActive && w.IsVisible);
             if (active != null)
                 return active;
 
-            return System.Windows.Application.Current?.MainWindow;
+            return Application.Current?.MainWindow;
         }
     }
 }

@@ -531,7 +531,7 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
             if (string.IsNullOrWhiteSpace(sql))
             {
                 result.Success = false;
-                result.ErrorMessage = WelneLia.Helpers.Loc.Get("SqlAdmin.Status.EnterSql");
+                result.ErrorMessage = Loc.Get("SqlAdmin.Status.EnterSql");
                 result.Duration = stopwatch.Elapsed;
                 return result;
             }
@@ -574,14 +574,14 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
 
                         result.IsQuery = true;
                         result.Success = true;
-                        result.StatusMessage = WelneLia.Helpers.Loc.Format("SqlAdmin.Result.RowsReturned", result.ResultTable.Rows.Count);
+                        result.StatusMessage = Loc.Format("SqlAdmin.Result.RowsReturned", result.ResultTable.Rows.Count);
                     }
                     else
                     {
                         result.RowsAffected = cmd.ExecuteNonQuery();
                         result.IsQuery = false;
                         result.Success = true;
-                        result.StatusMessage = WelneLia.Helpers.Loc.Format("SqlAdmin.Result.RowsAffected", result.RowsAffected);
+                        result.StatusMessage = Loc.Format("SqlAdmin.Result.RowsAffected", result.RowsAffected);
                     }
                 }
             }
@@ -678,7 +678,7 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
         {
             try
             {
-                return WelneLia.Helpers.ScheduledTaskSerializer.Deserialize(GetSetting(ScheduledTasksSettingKey));
+                return ScheduledTaskSerializer.Deserialize(GetSetting(ScheduledTasksSettingKey));
             }
             catch
             {
@@ -688,7 +688,7 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
 
         public void SaveScheduledTasks(IEnumerable<ScheduledTaskDefinition> tasks)
         {
-            SetSetting(ScheduledTasksSettingKey, WelneLia.Helpers.ScheduledTaskSerializer.Serialize(tasks));
+            SetSetting(ScheduledTasksSettingKey, ScheduledTaskSerializer.Serialize(tasks));
         }
 
         public string BackupDatabase(string targetDirectory)
@@ -901,7 +901,7 @@ VALUES(@client, @utc, @sid, @name, @severity, @value, @message)";
 
                 result.Success = true;
                 result.IsQuery = false;
-                result.StatusMessage = WelneLia.Helpers.Loc.Get("SqlAdmin.Schema.Status.Applied");
+                result.StatusMessage = Loc.Get("SqlAdmin.Schema.Status.Applied");
             }
             catch (Exception ex)
             {

@@ -124,30 +124,30 @@ internal sealed class HubSensorTileViewModel
     private string BuildDetailToolTip()
     {
         var toolTip = new System.Text.StringBuilder();
-        toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Title", TileTitle));
+        toolTip.AppendLine(Loc.Format("Hub.Sensor.ToolTip.Title", TileTitle));
 
         // The name line is skipped when it equals the title exactly, since the title line already
         // shows it.
         if (!string.IsNullOrWhiteSpace(SensorName)
             && !SensorName.Equals(TileTitle, StringComparison.Ordinal))
         {
-            toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Name", SensorName));
+            toolTip.AppendLine(Loc.Format("Hub.Sensor.ToolTip.Name", SensorName));
         }
         if (!string.IsNullOrWhiteSpace(HardwareName))
         {
-            toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Hardware", HardwareName));
+            toolTip.AppendLine(Loc.Format("Hub.Sensor.ToolTip.Hardware", HardwareName));
         }
         if (!string.IsNullOrWhiteSpace(SensorType))
         {
-            toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Type", SensorType));
+            toolTip.AppendLine(Loc.Format("Hub.Sensor.ToolTip.Type", SensorType));
         }
 
-        toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Value", DisplayValue));
+        toolTip.AppendLine(Loc.Format("Hub.Sensor.ToolTip.Value", DisplayValue));
 
         // Needs a reading and a minimum; the maximum is shown even when it is the dash.
         if (HasReading && DisplayMinFull != "–")
         {
-            toolTip.AppendLine(WelneLia.Helpers.Loc.Format(
+            toolTip.AppendLine(Loc.Format(
                 "Hub.Sensor.ToolTip.MinMax",
                 DisplayMinFull,
                 DisplayMaxFull));
@@ -155,19 +155,19 @@ internal sealed class HubSensorTileViewModel
 
         if (!string.IsNullOrWhiteSpace(SeverityText))
         {
-            toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Status", SeverityText));
+            toolTip.AppendLine(Loc.Format("Hub.Sensor.ToolTip.Status", SeverityText));
         }
 
         if (IsInactive)
-            toolTip.AppendLine(WelneLia.Helpers.Loc.Get("Main.Sensors.Inactive"));
+            toolTip.AppendLine(Loc.Get("Main.Sensors.Inactive"));
         if (!IsMonitoringEnabled)
-            toolTip.AppendLine(WelneLia.Helpers.Loc.Get("Main.Sensors.MonitoringPaused"));
+            toolTip.AppendLine(Loc.Get("Main.Sensors.MonitoringPaused"));
         if (IsFavorite)
-            toolTip.AppendLine(WelneLia.Helpers.Loc.Get("Favorites.GroupName"));
+            toolTip.AppendLine(Loc.Get("Favorites.GroupName"));
 
         if (!string.IsNullOrWhiteSpace(Snapshot.Id))
         {
-            toolTip.AppendLine(WelneLia.Helpers.Loc.Format("Hub.Sensor.ToolTip.Id", Snapshot.Id));
+            toolTip.AppendLine(Loc.Format("Hub.Sensor.ToolTip.Id", Snapshot.Id));
         }
 
         // TrimEnd drops the newline left by the last AppendLine.
